@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Text;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace TcpHelperLib
 {
@@ -10,9 +12,7 @@ namespace TcpHelperLib
         public string StringToSendBack { get; set; }
     }
 
-    /// <summary>
-    /// A remote call: the method's name and its arguments.
-    /// </summary>
+    /// <summary>A remote call: the method's name and its arguments.</summary>
     public class RemoteProcInfo
     {
         public string MethodName { get; set; }
@@ -26,24 +26,18 @@ namespace TcpHelperLib
             JsonConvert.SerializeObject(new RemoteProcInfo { MethodName = methodName, Params = args });
     }
 
-    /// <summary>
-    /// Runs the function registered under a call's method name.
-    /// </summary>
+    /// <summary>Runs the function registered under a call's method name.</summary>
     public class MethodCaller : Dictionary<string, Func<RemoteProcInfo, ProcessingResult>>
     {
         public ProcessingResult ExecuteMethod(RemoteProcInfo rpi) => this[rpi.MethodName](rpi);
     }
 
-    /// <summary>
-    /// The state of one link, kept across its messages.
-    /// </summary>
+    /// <summary>The state of one link, kept across its messages.</summary>
     public class StateProperties : ConcurrentDictionary<string, object>
     {
         internal string Message;
 
-        /// <summary>
-        /// The message being handled as a call of that method, else null.
-        /// </summary>
+        /// <summary>The message being handled as a call of that method, else null.</summary>
         public RemoteProcInfo GetRpi(string methodName)
         {
             try
@@ -56,5 +50,12 @@ namespace TcpHelperLib
                 return null;
             }
         }
+    }
+
+    public static class Extensions
+    {
+        public static string ToStr(this List<byte> bytes) => Encoding.UTF8.GetString(bytes.ToArray());
+
+        public static T V<T>(this JObject obj, string name) => obj.Value<T>(name);
     }
 }

@@ -13,10 +13,10 @@ namespace TcpHelperLib
     /// </summary>
     public class TcpClientWrapper
     {
-        private const int HEADER_SIZE = 12;
-        private readonly TcpHelper helper;
-        private readonly TcpClient client;
-        private readonly NetworkStream stream;
+        const int HEADER_SIZE = 12;
+        readonly TcpHelper helper;
+        readonly TcpClient client;
+        readonly NetworkStream stream;
 
         internal TcpClientWrapper(TcpHelper helper, TcpClient client)
         {
@@ -28,14 +28,10 @@ namespace TcpHelperLib
 
         public EndPoint RemoteEndPoint { get; }
 
-        /// <summary>
-        /// False once the link is closed by either side.
-        /// </summary>
+        /// <summary>False once the link is closed by either side.</summary>
         public bool IsConnected { get; private set; } = true;
 
-        /// <summary>
-        /// Sends one message; throws when the link is closed.
-        /// </summary>
+        /// <summary>Sends one message; throws when the link is closed.</summary>
         public async Task SendAsync(string message)
         {
             byte[] text = Encoding.UTF8.GetBytes(message);
@@ -47,7 +43,7 @@ namespace TcpHelperLib
             helper.lastInteraction = DateTime.Now;
         }
 
-        internal async Task Receive(Func<DateTime, List<byte>, TcpClientWrapper, StateProperties, ProcessingResult> handler)
+        internal async Task Receive()
         {
             StateProperties state = new StateProperties();
             byte[] header = new byte[HEADER_SIZE];
@@ -62,7 +58,7 @@ namespace TcpHelperLib
                     helper.lastInteraction = DateTime.Now;
                     state.Message = Encoding.UTF8.GetString(text);
 
-                    ProcessingResult result = handler(DateTime.FromBinary(BitConverter.ToInt64(header, 4)), new List<byte>(text), this, state);
+                    ProcessingResult result = helper.handler(DateTime.FromBinary(BitConverter.ToInt64(header, 4)), new List<byte>(text), this, state);
                     if (result?.StringToSendBack != null)
                     {
                         await SendAsync(result.StringToSendBack);

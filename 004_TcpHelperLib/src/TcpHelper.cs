@@ -14,11 +14,11 @@ namespace TcpHelperLib
     /// </summary>
     public class TcpHelper
     {
-        private readonly string name;
-        private readonly Func<DateTime, List<byte>, TcpClientWrapper, StateProperties, ProcessingResult> handler;
-        private readonly string host = "localhost";
-        private readonly List<TcpClientWrapper> links = new List<TcpClientWrapper>();
-        private TcpListener listener;
+        readonly string name;
+        internal readonly Func<DateTime, List<byte>, TcpClientWrapper, StateProperties, ProcessingResult> handler;
+        readonly string host = "localhost";
+        readonly List<TcpClientWrapper> links = new List<TcpClientWrapper>();
+        TcpListener listener;
         internal DateTime lastInteraction = DateTime.MinValue;
 
         /// <param name="jsonConfigFile">Settings file in the program's own folder; it holds the host.</param>
@@ -32,9 +32,7 @@ namespace TcpHelperLib
             }
         }
 
-        /// <summary>
-        /// Time since the last connect attempt, send or receive of this helper.
-        /// </summary>
+        /// <summary>Time since the last connect attempt, send or receive of this helper.</summary>
         public TimeSpan TimeSpanSinceLastInteraction => DateTime.Now - lastInteraction;
 
         /// <summary>
@@ -54,9 +52,7 @@ namespace TcpHelperLib
             });
         }
 
-        /// <summary>
-        /// Connects to the settings' host; returns null when the connection fails.
-        /// </summary>
+        /// <summary>Connects to the settings' host; returns null when the connection fails.</summary>
         public async Task<TcpClientWrapper> Connect(int port)
         {
             lastInteraction = DateTime.Now;
@@ -74,20 +70,18 @@ namespace TcpHelperLib
             return Start(client);
         }
 
-        private TcpClientWrapper Start(TcpClient client)
+        TcpClientWrapper Start(TcpClient client)
         {
             TcpClientWrapper link = new TcpClientWrapper(this, client);
             lock (links)
             {
                 links.Add(link);
             }
-            _ = link.Receive(handler);
+            _ = link.Receive();
             return link;
         }
 
-        /// <summary>
-        /// Stops listening and closes every link of this helper.
-        /// </summary>
+        /// <summary>Stops listening and closes every link of this helper.</summary>
         public void Stop()
         {
             listener?.Stop();

@@ -68,8 +68,8 @@ namespace Tests
             return received;
         }
 
-        static string Next(BlockingCollection<string> received) =>
-            received.TryTake(out string message, 5000) ? message : null;
+        static T Next<T>(BlockingCollection<T> received) =>
+            received.TryTake(out T message, 5000) ? message : default;
 
         [Fact]
         public async Task ServerAnswersFooCallAndStreams()
@@ -113,7 +113,7 @@ namespace Tests
             foreach (string message in messages)
                 await link.SendAsync(message);
             foreach (string message in messages)
-                Assert.Equal((message, null), received.Take());
+                Assert.Equal((message, null), Next(received));
             listener.Stop();
         }
     }

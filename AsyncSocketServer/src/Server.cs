@@ -31,18 +31,17 @@ namespace AsyncSocketServer
         JObject jPar3 = pars[2] as JObject;
         Test test = new Test { Str = jPar3.V<string>("Str"), Num = jPar3.V<int>("Num") };
 
-        string restult = $"{Implementation.Foo((string)pars[0], (double)pars[1], test)}";
         return new ProcessingResult
         {
-          StringToSendBack = restult
+          StringToSendBack = Implementation.Foo((string)pars[0], (double)pars[1], test)
         };
       };
 
-      TcpHelper tcpHelper = new TcpHelper("SVR", (dt, lst, clientWrapper, stateProprties) =>
+      TcpHelper tcpHelper = new TcpHelper("SVR", (dt, lst, clientWrapper, stateProperties) =>
       {
         // Only a "Foo" call is dispatched to the method caller; any other message is treated as
         // plain text.
-        RemoteProcInfo rpi = stateProprties.GetRpi("Foo");
+        RemoteProcInfo rpi = stateProperties.GetRpi("Foo");
         if (rpi != null)
         {
           return caller.ExecuteMethod(rpi);
@@ -51,7 +50,7 @@ namespace AsyncSocketServer
         {
           if (lst.ToStr() == START_STREAMING)
           {
-            async void tcb(object c)
+            async void timerCallback(object c)
             {
               try
               {
@@ -60,16 +59,16 @@ namespace AsyncSocketServer
               }
               catch (Exception ex)
               {
-                (stateProprties[TIMER_NAME] as Timer)?.Dispose();
+                (stateProperties[TIMER_NAME] as Timer)?.Dispose();
                 // Clearing the entry after disposal stops any later callback from disposing the
                 // same timer again and drops the reference to it.
-                stateProprties[TIMER_NAME] = null;
+                stateProperties[TIMER_NAME] = null;
                 Console.WriteLine(ex);
               }
             }
 
             // NOTE: 'c' callback argument could be null...
-            stateProprties[TIMER_NAME] = new Timer(tcb, null, 1000, 500);
+            stateProperties[TIMER_NAME] = new Timer(timerCallback, null, 1000, 500);
           }
           return null;
         }

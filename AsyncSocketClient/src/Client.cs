@@ -105,7 +105,7 @@ namespace AsyncSocketClient
             // Messages logged more than 1500 ms after their timestamp get an extra warning line.
             if (tsDiff > TimeSpan.FromMilliseconds(1500))
             {
-                Console.WriteLine($"******** {name}:  Large Delay: {tsDiff}, exceeds limit of {1500} ms");
+                Console.WriteLine($"******** {name}:  Large Delay: {tsDiff}, exceeds limit of 1500 ms");
             }
 
             Console.WriteLine($"{name}: {timestamp} ** {lstByte.ToStr()}");
